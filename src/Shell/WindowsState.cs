@@ -102,6 +102,19 @@ internal static class WindowsState
         return names;
     }
 
+    /// <summary>
+    /// What the shell says the user is doing: a full-screen app or game gives FullScreen, and
+    /// presentation mode gives Presenting. A failed call gives neither.
+    /// </summary>
+    public static (bool FullScreen, bool Presenting) Busy()
+    {
+        if (SHQueryUserNotificationState(out var state) != 0)
+        {
+            return (false, false);
+        }
+        return (state is QUNS_BUSY or QUNS_RUNNING_D3D_FULL_SCREEN, state == QUNS_PRESENTATION_MODE);
+    }
+
     public static bool AutoHide
     {
         get
