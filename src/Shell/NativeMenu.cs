@@ -36,16 +36,16 @@ internal sealed class NativeMenu
 
     public NativeMenu Add(string text, Action action, bool check = false, bool enabled = true,
                           bool radio = false, bool isDefault = false,
-                          string? glyph = null)
+                          string? symbol = null)
     {
-        _entries.Add(new Entry(text, action, null, check, enabled, radio, isDefault, glyph));
+        _entries.Add(new Entry(text, action, null, check, enabled, radio, isDefault, symbol));
         return this;
     }
 
-    public NativeMenu Sub(string text, bool enabled = true, string? glyph = null)
+    public NativeMenu Sub(string text, bool enabled = true, string? symbol = null)
     {
         var m = new NativeMenu();
-        _entries.Add(new Entry(text, null, m, false, enabled, false, false, glyph));
+        _entries.Add(new Entry(text, null, m, false, enabled, false, false, symbol));
         return m;
     }
 
