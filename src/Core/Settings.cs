@@ -75,7 +75,7 @@ public sealed class Settings
     /// For example, "A|\\.\DISPLAY1" is tried first and then "\\.\DISPLAY1". The result is null
     /// when neither key is present.
     /// </summary>
-    public BarLook OwnLook(string fingerprint, string device)
+    public BarLook? OwnLook(string fingerprint, string device)
         => MonitorLooks.GetValueOrDefault(MonitorKey(fingerprint, device))
            ?? MonitorLooks.GetValueOrDefault(device);
 

@@ -42,7 +42,7 @@ sealed class Preview : Border
         SnapsToDevicePixels = true;
     }
 
-    public void SetTaskbar(TaskbarLayout layout, Color colour)
+    public void SetTaskbar(TaskbarLayout? layout, Color colour)
     {
         _layout = layout;
         _barColour = colour;
