@@ -189,7 +189,7 @@ internal sealed class TaskNestApp
 
         if (args.Contains("--settings"))
         {
-            OpenSettings();
+            OpenSettings(args.SkipWhile(a => a != "--page").Skip(1).FirstOrDefault());
         }
         else if (!Settings.TourShown && !AppEnv.OffScreen)
         {

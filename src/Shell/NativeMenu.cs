@@ -116,6 +116,7 @@ internal sealed class NativeMenu
             return;
         }
 
+        FollowSystemTheme();
         var actions = new Dictionary<int, Action>();
         var nextId = 1;
         var menu = Build(CreatePopupMenu(), ref nextId, actions);

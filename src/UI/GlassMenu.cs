@@ -52,6 +52,8 @@ internal sealed class GlassMenu : Window
         window.Closed += (_, _) => frame.Continue = false;
         window.ContentRendered += (_, _) => window.Place(x, y);
         window.Show();
+        // A tray click leaves the shell in front; the menu must be active for a click elsewhere to close it.
+        WindowsState.ForceForeground(new WindowInteropHelper(window).Handle);
         window.Activate();
         Dispatcher.PushFrame(frame);
         window._chosen?.Invoke();
