@@ -112,9 +112,13 @@ internal sealed class SettingsWindow : Window
             {
                 Content = Labelled(glyph, label), HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 4),
-                Padding = new Thickness(12, 8, 12, 8), Background = name == page ? null : Brushes.Transparent,
+                Padding = new Thickness(12, 8, 12, 8), Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0), FontWeight = name == page ? FontWeights.SemiBold : FontWeights.Normal,
             };
+            if (name == page)
+            {
+                button.SetResourceReference(BackgroundProperty, "GlassCardHover");
+            }
             button.Click += (_, _) => ShowPage(name);
             _nav.Children.Add(button);
         }
