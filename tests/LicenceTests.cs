@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 using System.Text.Json;
 using TaskNest.Core;
@@ -41,8 +42,8 @@ public sealed class LicenceTests : IDisposable
     public void ActivateRefusesEmptyGarbledAndTamperedKeys()
     {
         Licence.Init(_folder, persist: true);
-        static string Part(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var tampered = "TNK1." + Part(Encoding.UTF8.GetBytes("""{"Id":"42","Name":"Ada"}""")) + "." + Part(new byte[64]);
+        var tampered = "TNK1." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"Id":"42","Name":"Ada"}"""))
+                     + "." + Base64Url.EncodeToString(new byte[64]);
         foreach (var key in new[] { "  ", "hello-world", "TNK1.%%%.!!", tampered })
         {
             var (user, problem) = Licence.Activate(key);

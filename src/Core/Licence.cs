@@ -5,6 +5,7 @@
  * key, the trial's start and the last list of withdrawn key ids live in licence.json in the data
  * folder, and the list is refreshed from the licence server. The state is worked out when asked.
  */
+using System.Buffers.Text;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -194,10 +195,10 @@ public static class Licence
         }
         try
         {
-            var payload = Base64Url(parts[0]);
+            var payload = Base64Url.DecodeFromChars(parts[0]);
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKey), out _);
-            if (!ecdsa.VerifyData(payload, Base64Url(parts[1]), HashAlgorithmName.SHA256))
+            if (!ecdsa.VerifyData(payload, Base64Url.DecodeFromChars(parts[1]), HashAlgorithmName.SHA256))
             {
                 return null;
             }
@@ -207,12 +208,6 @@ public static class Licence
         {
             return null;
         }
-    }
-
-    private static byte[] Base64Url(string text)
-    {
-        var padded = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(padded.PadRight(padded.Length + (4 - padded.Length % 4) % 4, '='));
     }
 
     /// <summary>Writes licence.json, unless this run keeps the licence in memory.</summary>
