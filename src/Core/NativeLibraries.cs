@@ -30,10 +30,13 @@ public static class NativeLibraries
             {
                 hash = SHA256.HashData(source);
             }
-            if (File.Exists(path) && new FileInfo(path).Length == library.Length
-                && SHA256.HashData(File.ReadAllBytes(path)).AsSpan().SequenceEqual(hash))
+            if (File.Exists(path) && new FileInfo(path).Length == library.Length)
             {
-                continue;
+                using var existing = File.OpenRead(path);
+                if (SHA256.HashData(existing).AsSpan().SequenceEqual(hash))
+                {
+                    continue;
+                }
             }
             var temp = $"{path}.{Guid.NewGuid():N}.tmp";
             using (var source = Open(library))

@@ -45,7 +45,6 @@ internal static class Integration
         {
             CreateNoWindow = true,
             UseShellExecute = false,
-            RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
         foreach (var arg in args)
@@ -54,7 +53,6 @@ internal static class Integration
         }
         using var process = Process.Start(start)!;
         var error = process.StandardError.ReadToEnd();
-        process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         if (process.ExitCode != 0)
         {
