@@ -42,12 +42,12 @@ internal static class Installer
     private static string StartMenu => Environment.GetFolderPath(Environment.SpecialFolder.Programs);
 
     /// <summary>
-    /// Installs this exe into folder (InstallFolder when null) and starts the installed copy, which
+    /// Installs this exe into folder (InstallFolder when null or empty) and starts the installed copy, which
     /// takes over once this process ends. Silent shows no message boxes. False when it failed.
     /// </summary>
     public static bool Install(string? folder, bool silent)
     {
-        var target = folder ?? InstallFolder;
+        var target = string.IsNullOrEmpty(folder) ? InstallFolder : folder;
         var exe = Path.Combine(target, "TaskNest.exe");
         try
         {
@@ -105,6 +105,12 @@ internal static class Installer
             File.Delete(Path.Combine(StartMenu, "TaskNest.lnk"));
             File.Delete(Path.Combine(StartMenu, RestoreShortcut + ".lnk"));
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
+            // Said before the folder's removal starts, since this process holds files in it until it ends.
+            Log.Write("uninstalled TaskNest");
+            if (!silent)
+            {
+                MessageBox.Show("TaskNest has been removed.", "TaskNest", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
             if (Directory.Exists(folder))
             {
                 // This exe may be the one in the folder, so a hidden cmd waits for it to end, then removes the folder.
@@ -113,11 +119,6 @@ internal static class Installer
                     CreateNoWindow = true,
                     UseShellExecute = false,
                 });
-            }
-            Log.Write("uninstalled TaskNest");
-            if (!silent)
-            {
-                MessageBox.Show("TaskNest has been removed.", "TaskNest", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception or System.Security.SecurityException)

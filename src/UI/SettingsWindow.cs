@@ -101,7 +101,8 @@ internal sealed class SettingsWindow : Window
     private void ShowPage(string page)
     {
         _page = page;
-        if (page != "style" && page != "displays")
+        // A display that no longer has a look of its own leaves the style page on the main look.
+        if ((page != "style" && page != "displays") || (_device is not null && _settings.OwnLook(_app.Fingerprint, _device) is null))
         {
             _device = null;
         }
@@ -146,7 +147,15 @@ internal sealed class SettingsWindow : Window
     private void Commit()
     {
         _app.ApplySettings(_settings.Clone());
-        _preview?.Show(EditedLook());
+        _preview?.Show(ShownLook());
+    }
+
+    /// <summary>The look the taskbar draws on the display the page is for (the main display for the main look).</summary>
+    private BarLook ShownLook()
+    {
+        var bar = (_device is null ? _app.MainLayout() : _app.LayoutFor(_device))?.Bar;
+        return LookResolver.Resolve(_settings, _app.Fingerprint, bar?.Monitor.Device ?? _device ?? "", bar?.Primary ?? _device is null,
+            _app.Pro, null, Override.None);
     }
 
     /// <summary>The look the style page edits: the main one, or the display's own.</summary>
@@ -183,7 +192,7 @@ internal sealed class SettingsWindow : Window
         _preview = new Preview { Height = 180, Margin = new Thickness(0, 0, 0, 16) };
         var layout = _device is null ? _app.MainLayout() : _app.LayoutFor(_device);
         _preview.SetTaskbar(layout?.Layout, _app.MainColour());
-        _preview.Show(look);
+        _preview.Show(ShownLook());
         panel.Children.Add(_preview);
 
         var shapes = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };

@@ -84,13 +84,16 @@ internal sealed class SetupWindow : Window
         var window = new Window();
         DialogKit.Prepare(window, "Updating TaskNest", 380);
         window.Icon = SettingsWindow.AppIcon();
+        // Not topmost, so a failed install's message, shown from the install's thread, comes above it.
+        window.Topmost = false;
         var root = GlassWindow.Dress(window);
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 22) };
         panel.Children.Add(new TextBlock { Text = $"Installing TaskNest {AppEnv.Version}...", FontSize = 16, FontWeight = FontWeights.SemiBold });
         panel.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 14, 0, 0) });
         root.Children.Add(panel);
-        // The install waits for the running copy to exit, so it runs off the window's thread.
-        window.Loaded += (_, _) => Task.Run(() => Installer.Install(null, silent: true))
+        // The install waits for the running copy to exit, so it runs off the window's thread; a
+        // failure is shown before the window closes.
+        window.Loaded += (_, _) => Task.Run(() => Installer.Install(null, silent: false))
             .ContinueWith(_ => window.Dispatcher.Invoke(window.Close));
         window.ShowDialog();
         Application.Current.Shutdown();
