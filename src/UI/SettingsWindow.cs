@@ -153,10 +153,13 @@ internal sealed class SettingsWindow : Window
     /// <summary>The look the taskbar draws on the display the page is for (the main display for the main look).</summary>
     private BarLook ShownLook()
     {
-        var bar = (_device is null ? _app.MainLayout() : _app.LayoutFor(_device))?.Bar;
+        var bar = PageLayout()?.Bar;
         return LookResolver.Resolve(_settings, _app.Fingerprint, bar?.Monitor.Device ?? _device ?? "", bar?.Primary ?? _device is null,
             _app.Pro, null, Override.None);
     }
+
+    /// <summary>The taskbar the page is for: the main one, or the edited display's.</summary>
+    private (Taskbar Bar, TaskbarLayout Layout)? PageLayout() => _device is null ? _app.MainLayout() : _app.LayoutFor(_device);
 
     /// <summary>The look the style page edits: the main one, or the display's own.</summary>
     private BarLook EditedLook()
@@ -190,7 +193,7 @@ internal sealed class SettingsWindow : Window
         }
 
         _preview = new Preview { Height = 180, Margin = new Thickness(0, 0, 0, 16) };
-        var layout = _device is null ? _app.MainLayout() : _app.LayoutFor(_device);
+        var layout = PageLayout();
         _preview.SetTaskbar(layout?.Layout, _app.MainColour());
         _preview.Show(ShownLook());
         panel.Children.Add(_preview);
