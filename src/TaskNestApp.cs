@@ -181,7 +181,8 @@ internal sealed class TaskNestApp
         Log.Write($"started: {_bars.Count} taskbar(s), edition {(Licence.Paid ? "paid" : "free")}, licence {Licence.Current}");
 
         // With --pause, SetPaused(true) runs another pass that hands every taskbar back to
-        // Windows' own drawing.
+        // Windows' own drawing, and shows its own toast.
+        var pausedAtStart = Settings.Paused;
         if (args.Contains("--pause"))
         {
             SetPaused(true);
@@ -200,7 +201,7 @@ internal sealed class TaskNestApp
             _ui.BeginInvoke(DispatcherPriority.ApplicationIdle, () => TourWindow.Open(this));
         }
 
-        if (Settings.Paused)
+        if (pausedAtStart)
         {
             Toast("TaskNest is paused, so your taskbar looks as Windows draws it.", "Resume",
                   () => SetPaused(false), "\uE769");
@@ -1297,7 +1298,8 @@ internal sealed class TaskNestApp
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer, "--install") { UseShellExecute = true });
         }
         catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or IOException
-                                    or InvalidDataException or TaskCanceledException or UnauthorizedAccessException)
+                                    or InvalidDataException or TaskCanceledException or UnauthorizedAccessException
+                                    or System.ComponentModel.Win32Exception)
         {
             Log.Write("update", ex);
             Toast("The update couldn't be installed. " + ex.Message);

@@ -129,7 +129,10 @@ internal sealed class LayoutReader : IDisposable
                     // and its handlers run on this reader thread.
                     var changed = !_readings.TryGetValue(hwnd, out var before) || !Same(before, read);
                     _readings[hwnd] = read;
-                    if (changed) Changed?.Invoke(hwnd);
+                    // A Watch that dropped this taskbar mid-pass may have pruned it already, so its
+                    // reading is taken back unannounced and it counts as appeared when watched again.
+                    if (!_wanted.Contains(hwnd)) _readings.TryRemove(hwnd, out _);
+                    else if (changed) Changed?.Invoke(hwnd);
                 }
                 catch (Exception ex) when (ex is ElementNotAvailableException
                     or InvalidOperationException

@@ -180,11 +180,11 @@ internal sealed class TaskbarStyler
             if (seg.SquareTop || seg.SquareBottom)
             {
                 // ORing a plain rectangle over the top or bottom half squares the two corners on
-                // that side, while the other side keeps its rounding.
+                // that side, while the other side keeps its rounding; square on both sides covers
+                // the whole segment. The rectangle reaches the same right and bottom pixels as the
+                // rounded region above.
                 var mid = (top + bottom) / 2;
-                var half = seg.SquareTop
-                    ? Native.CreateRectRgn(left, top, right, mid)
-                    : Native.CreateRectRgn(left, mid, right, bottom);
+                var half = Native.CreateRectRgn(left, seg.SquareTop ? top : mid, right + 1, seg.SquareBottom ? bottom + 1 : mid);
                 Native.CombineRgn(rounded, rounded, half, Native.RGN_OR);
                 Native.DeleteObject(half);
             }

@@ -229,9 +229,10 @@ sealed class Preview : Border
         // rounded corners on its side.
         var group = new GeometryGroup { FillRule = FillRule.Nonzero };
         group.Children.Add(new RectangleGeometry(r, radius, radius));
-        // Square off one edge by filling that half with a square rectangle
+        // Square off one edge by filling that half with a square rectangle, or both edges by
+        // filling the whole rectangle
         var half = r.Height / 2;
-        group.Children.Add(new RectangleGeometry(squareTop ? new Rect(r.Left, r.Top, r.Width, half) : new Rect(r.Left, r.Top + half, r.Width, half)));
+        group.Children.Add(new RectangleGeometry(squareTop && squareBottom ? r : squareTop ? new Rect(r.Left, r.Top, r.Width, half) : new Rect(r.Left, r.Top + half, r.Width, half)));
         return group;
     }
 
