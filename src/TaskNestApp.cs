@@ -714,9 +714,9 @@ internal sealed class TaskNestApp
         {
             mode = AutoHideMode.Windows;
         }
-        // null, meaning leave auto-hide to Windows, when paused or the mode is Off; otherwise true
+        // null, meaning leave auto-hide to Windows, when paused or the mode is Windows; otherwise true
         // for Always, or whenever some monitor shows a maximised window.
-        bool? wanted = !settings.Paused && mode != AutoHideMode.Off
+        bool? wanted = !settings.Paused && mode != AutoHideMode.Windows
             ? mode == AutoHideMode.Always || somethingMaximised
             : null;
 

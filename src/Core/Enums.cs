@@ -1,6 +1,5 @@
 /*
- * The named choices the looks, settings, profiles and overrides are built from. Where the code
- * calls one member by two names, the second is an alias of the first, so both read the same value.
+ * The named choices the looks, settings, profiles and overrides are built from.
  */
 namespace TaskNest.Core;
 
@@ -13,9 +12,6 @@ public enum BarShape
     Dock,
     Island,
     Edge,
-
-    /// <summary>The plain Windows bar, as the previews call it.</summary>
-    Classic = Windows,
 }
 
 /// <summary>What the bar is filled with. Windows, the first, is the free one.</summary>
@@ -25,9 +21,6 @@ public enum Surface
     SeeThrough,
     Frosted,
     Tint,
-
-    /// <summary>The frosted blur, as the previews call it.</summary>
-    Acrylic = Frosted,
 }
 
 /// <summary>The screen edge a taskbar is docked to.</summary>
@@ -55,9 +48,6 @@ public enum AutoHideMode
     Windows,
     Always,
     WhenMaximised,
-
-    Off = Windows,
-    Respect = Windows,
 }
 
 /// <summary>What a profile waits for.</summary>

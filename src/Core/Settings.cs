@@ -25,7 +25,7 @@ public sealed class Settings
 
     public bool RestoreOnTaskSwitch { get; set; } = false;
 
-    public AutoHideMode AutoHide { get; set; } = AutoHideMode.Respect;
+    public AutoHideMode AutoHide { get; set; } = AutoHideMode.Windows;
     public bool PauseInHighContrast { get; set; } = true;
     public bool StartWithWindows { get; set; } = false;
     public bool Paused { get; set; }

@@ -71,7 +71,7 @@ sealed class Preview : Border
         var barHeight = layout.Size.Height * scale;
         var barTop = height - barHeight;
 
-        // The wallpaper: our default gradient, with a few soft glows so the Acrylic tint has something to show through
+        // The wallpaper: our default gradient, with a few soft glows so the Frosted tint has something to show through
         _canvas.Children.Add(new System.Windows.Shapes.Rectangle
         {
             Width = width, Height = height,
@@ -93,7 +93,7 @@ sealed class Preview : Border
         var segments = Shapes.Compute(_look, layout);
         // With no segments the bar is one full-width rectangle, which is also why it never gets a
         // shadow.
-        var whole = segments.Count == 0; // the Classic rectangle
+        var whole = segments.Count == 0; // the Windows rectangle
 
         Geometry Outline()
         {
@@ -105,9 +105,9 @@ sealed class Preview : Border
             return group;
         }
         var outline = Outline();
-        // Acrylic and Tint fill the whole bar strip, not the segment shapes, so their outline
+        // Frosted and Tint fill the whole bar strip, not the segment shapes, so their outline
         // serves only to clip the icons.
-        var floating = _look.Surface is Surface.Acrylic or Surface.Tint;
+        var floating = _look.Surface is Surface.Frosted or Surface.Tint;
 
         if (!whole && !floating && _look.Shadow)
         {
@@ -131,12 +131,12 @@ sealed class Preview : Border
         }
 
         var fillGeometry = outline;
-        // Opacity sets the SeeThrough alpha. Acrylic goes from 0.25 to 0.85 with TintStrength, so
+        // Opacity sets the SeeThrough alpha. Frosted goes from 0.25 to 0.85 with TintStrength, so
         // 50 gives 0.55 and alpha 140. Tint has a floor of 10, so its alpha is at least 0.37.
         Brush fill = _look.Surface switch
         {
             Surface.SeeThrough => new SolidColorBrush(WithAlpha(_barColour, _look.Opacity / 100.0)),
-            Surface.Acrylic => new SolidColorBrush(WithAlpha(
+            Surface.Frosted => new SolidColorBrush(WithAlpha(
                 SystemTheme.TaskbarDark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xF3, 0xF3, 0xF3),
                 0.25 + 0.60 * _look.TintStrength / 100.0)),
             Surface.Tint => new SolidColorBrush(WithAlpha(TintColour(), 0.30 + 0.70 * Math.Max(10, _look.TintStrength) / 100.0)),
@@ -251,8 +251,8 @@ sealed class Preview : Border
             [new PixelRect(4, 0, 30, 48), new PixelRect(100, 0, 110, 48)], 1, new PixelRect(236, 0, 64, 48));
         element.SetTaskbar(layout, dark ? Color.FromRgb(0x1F, 0x1F, 0x1F) : Color.FromRgb(0xEE, 0xEE, 0xEE));
         // The thumbnail previews its own preset, detached from the user's saved settings
-        look.MarginLeft = look.MarginRight = (shape == BarShape.Classic) ? 0 : 10;
-        if (shape != BarShape.Edge && shape != BarShape.Classic) look.MarginTop = look.MarginBottom = 7;
+        look.MarginLeft = look.MarginRight = (shape == BarShape.Windows) ? 0 : 10;
+        if (shape != BarShape.Edge && shape != BarShape.Windows) look.MarginTop = look.MarginBottom = 7;
         look.CornerRadius = 14;
         look.DockPadding = 8;
         element.Show(look);
