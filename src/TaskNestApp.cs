@@ -494,7 +494,7 @@ internal sealed class TaskNestApp
                        : (settings.RestoreWhenMaximised && maximisedOn == bar.Monitor.Device) ? Override.Maximised
                        : Override.None;
 
-            var look = LookResolver.Resolve(settings, _fingerprint, bar.Monitor.Device, bar.Primary, pro, _activeProfile!, reason);
+            var look = LookResolver.Resolve(settings, _fingerprint, bar.Monitor.Device, bar.Primary, pro, _activeProfile, reason);
             if (!bar.Horizontal)
             {
                 look = new BarLook { Shape = BarShape.Windows }; // a vertical taskbar stays as Windows draws it
@@ -592,7 +592,7 @@ internal sealed class TaskNestApp
             // floor of 10 gives at least 26.
             var gradient = (byte)Math.Clamp((int)Math.Round(255 * strength / 100.0), 1, 255) << 24
                          | (tint & 0xFF) << 16 | (tint >> 8 & 0xFF) << 8 | tint >> 16 & 0xFF;
-            accent = new AccentPolicy { AccentState = 4, AccentFlags = 2, GradientColor = gradient };
+            accent = new AccentPolicy { AccentState = ACCENT_ENABLE_ACRYLICBLURBEHIND, AccentFlags = 2, GradientColor = gradient };
         }
 
         // The accent blur already rounds its own corners, so no curve is drawn over it.

@@ -37,7 +37,7 @@ internal static class Glass
         if (!Enabled) return;
 
         // AABBGGRR.
-        var tint = dark ? unchecked((int)0x482A1E1C) : unchecked((int)0xA8FFF6F2);
+        var tint = dark ? 0x482A1E1C : unchecked((int)0xA8FFF6F2);
         var accent = new Native.AccentPolicy
         {
             AccentState = Native.ACCENT_ENABLE_ACRYLICBLURBEHIND,

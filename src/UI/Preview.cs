@@ -66,7 +66,7 @@ sealed class Preview : Border
         if (width < 20 || height < 20) return;
         // A layout with neither groups nor a tray falls back to Typical. With a 600 px wide
         // preview, the 1920-wide fallback gives scale 0.3125 and a bar 15 px high at the bottom.
-        var layout = _layout is { HasGroups: true } or { Tray: not null } ? _layout! : Typical();
+        var layout = _layout is { HasGroups: true } or { Tray: not null } ? _layout : Typical();
         var scale = width / layout.Size.Width;
         var barHeight = layout.Size.Height * scale;
         var barTop = height - barHeight;

@@ -197,11 +197,11 @@ internal sealed class TourWindow : Window
 
     private Preview MakePreview()
     {
-        // Previews use the main layout's second item and the main colour. If there is no layout,
+        // Previews use the main taskbar's layout and the main colour. If there is no layout,
         // null is passed as the taskbar.
         var preview = new Preview { Height = 200 };
         var layout = _app.MainLayout();
-        preview.SetTaskbar(layout?.Item2, _app.MainColour());
+        preview.SetTaskbar(layout?.Layout, _app.MainColour());
         return preview;
     }
 
