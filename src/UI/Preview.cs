@@ -18,7 +18,7 @@ using Size = System.Windows.Size;
 
 namespace TaskNest.UI;
 
-/// A taskbar-shaped mock-up that mirrors the real overlay (spec 16.2): the live wallpaper as backdrop,
+/// A taskbar-shaped mock-up that mirrors the real overlay: the live wallpaper as backdrop,
 /// the pills stand-in, and the surface-dependent fill drawn exactly the way the overlay draws it. Clean in
 /// every theme, animated in none. Used as the Settings hero and as the three option thumbnails.
 sealed class Preview : Border

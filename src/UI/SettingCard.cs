@@ -8,7 +8,7 @@ using System.Windows.Controls;
 
 namespace TaskNest.UI;
 
-/// The fluent settings row (spec §13, "Icon · Title / Subtitle", and anything at all on the right),
+/// The fluent settings row ("Icon · Title / Subtitle", and anything at all on the right),
 /// the same card the About dialog's diagnostics block uses. Header and Description accept a string or an
 /// element; Footer accepts either.
 public sealed class SettingCard : ContentControl
